@@ -146,8 +146,7 @@ namespace GoldLabelAgent
 
             if (GfaStyle == 2)
             {
-                // This path always writes ^LL including the gap and ^MNN, and never ~JG, whatever
-                // MediaMode is.
+                // This path builds the same MediaMode header itself, then sends the page as one ^GFB.
                 return BuildZplBinary(W, H, ph, gap, data2, rowBytes, extra.ToString(), copies, dark, speed);
             }
 
@@ -701,13 +700,14 @@ namespace GoldLabelAgent
         {
             int labelLen = H + (int)Math.Round(Mm2Dot(gap));
             StringBuilder hdr = new StringBuilder();
+            if (MediaMode == 2) hdr.Append("~JG\r\n");
             hdr.Append("^XA\r\n");
             hdr.Append("^PW").Append(W).Append("\r\n");
-            hdr.Append("^LL").Append(labelLen).Append("\r\n");
+            hdr.Append("^LL").Append(MediaMode == 0 ? labelLen : H).Append("\r\n");
             hdr.Append("^LH0,0\r\n");
             hdr.Append("~SD").Append(Math.Max(0, Math.Min(30, dark))).Append("\r\n");
             hdr.Append("^PR").Append(Math.Max(1, Math.Min(6, speed))).Append("\r\n");
-            hdr.Append("^MNN\r\n");
+            hdr.Append(MediaMode == 0 ? "^MNN\r\n" : "^MNY\r\n");
             hdr.Append("^FO0,0^GFB,").Append(raw.Length).Append(',').Append(raw.Length).Append(',').Append(rowBytes).Append(',');
             StringBuilder tail = new StringBuilder();
             tail.Append("\r\n").Append(extra);
