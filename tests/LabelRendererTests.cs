@@ -190,7 +190,7 @@ namespace GoldLabelAgent
         {
             string field = "{`els`:[{`t`:`field`,`x`:5,`y`:5,`f`:`v`,`pre`:`N`,`suf`:`o`}]}";
             Assert.Equal(Cmd("{`els`:[{`t`:`text`,`x`:5,`y`:5,`s`:`N1o`}]}", "{}"), Cmd(field, "{`v`:1}"));
-            Assert.DoesNotContain("^GFB", Ascii(Cmd(field + "", "{`v`:``}")));
+            Assert.DoesNotContain("^GFB", Ascii(Cmd(field, "{`v`:``}")));
             Assert.DoesNotContain("^GFB", Ascii(Cmd("{`els`:[{`t`:`text`,`s`:``}]}", "{}")));
 
             string zpl = Ascii(Cmd("{`els`:[{`t`:`text`,`x`:-3,`y`:1,`s`:`Hi`},{`t`:`text`,`x`:80,`s`:`Hi`}]}", "{}"));
