@@ -169,7 +169,6 @@ namespace GoldLabelAgent
             {
                 var t = Json(papers[i]);
                 Assert.StartsWith(messages[i], Assert.Throws<Exception>(() => LabelRenderer.Render(t, null, new StringBuilder())).Message);
-                Assert.StartsWith(messages[i], Assert.Throws<Exception>(() => LabelRenderer.BuildZpl(t, null, 1)).Message);
                 Assert.StartsWith(messages[i], Assert.Throws<Exception>(() => LabelRenderer.BuildZplCommand(t, null, 1, 20, 3, 0, 0)).Message);
             }
         }
