@@ -173,7 +173,7 @@ namespace GoldLabelAgent
             hdr.Append("^PQ").Append(Math.Max(1, copies)).Append("\r\n");
             hdr.Append("^XZ\r\n");
 
-            return Encoding.ASCII.GetBytes(hdr.ToString());
+            return Encoding.UTF8.GetBytes(hdr.ToString());
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace GoldLabelAgent
         static void AppendAscii(MemoryStream ms, string s)
         {
             if (string.IsNullOrEmpty(s)) return;
-            byte[] b = Encoding.ASCII.GetBytes(s);
+            byte[] b = Encoding.UTF8.GetBytes(s);
             ms.Write(b, 0, b.Length);
         }
 
@@ -660,6 +660,8 @@ namespace GoldLabelAgent
             // A caret would start a new ZPL command, so it is replaced, and double quotes become
             // single quotes.
             string fd = s.Replace("\"", "'").Replace("^", " ");
+            // ^CI28 makes the printer read the field data as UTF-8, which is how it is sent.
+            sb.Append("^CI28");
             if (Str(e, "t", "") == "qr")
             {
                 // QR magnification is roughly one step per 55 dots of the shorter side, clamped to
@@ -713,7 +715,7 @@ namespace GoldLabelAgent
             tail.Append("\r\n").Append(extra);
             tail.Append("^PQ").Append(Math.Max(1, copies)).Append("\r\n^XZ\r\n");
             byte[] h = Encoding.ASCII.GetBytes(hdr.ToString());
-            byte[] t = Encoding.ASCII.GetBytes(tail.ToString());
+            byte[] t = Encoding.UTF8.GetBytes(tail.ToString());
             byte[] result = new byte[h.Length + raw.Length + t.Length];
             Buffer.BlockCopy(h, 0, result, 0, h.Length);
             Buffer.BlockCopy(raw, 0, result, h.Length, raw.Length);

@@ -99,7 +99,7 @@ namespace GoldLabelAgent
             Assert.StartsWith("^XA\r\n^PW300\r\n^LL120\r\n^LH0,0\r\n~SD20\r\n^PR3\r\n^MNN\r\n^FO0,20^GB300,10,10,B^FS\r\n^FO10,10^GB50,50,3,B^FS\r\n", zpl);
             // The 100 × 40 dot text box with a 2-dot pad each side: 104 × 44 dots, 13 bytes a row.
             Assert.Contains("^FO98,28^GFB,572,572,13,", zpl);
-            Assert.Contains("^FS\r\n^FO6,0^BY", zpl);
+            Assert.Contains("^FS\r\n^CI28^FO6,0^BY", zpl);
             Assert.EndsWith("^PQ1\r\n^XZ\r\n", zpl);
         }
 
@@ -177,10 +177,15 @@ namespace GoldLabelAgent
         public void CodeCommandsFollowTheirRules()
         {
             string t = "{`els`:[{`t`:`bc`,`f`:`even`},{`t`:`bc`,`f`:`odd`,`w`:60},{`t`:`qr`,`f`:`text`,`w`:30,`h`:30},{`t`:`bc`,`f`:`none`},{`t`:`qr`,`f`:`empty`}]}";
-            string zpl = Ascii(Cmd(t, "{`even`:`123456`,`odd`:`12345`,`text`:`a^b\\`c`,`empty`:``}"));
+            string data = "{`even`:`123456`,`odd`:`12345`,`text`:`a^b\\`c 金`,`empty`:``}";
+            string zpl = Encoding.UTF8.GetString(Cmd(t, data));
             Assert.Contains("^FO6,0^BY2,2,80^BCN,80,Y,N,N^FD>;123456^FS", zpl);
             Assert.Contains("^FO6,0^BY5,2,80^BCN,80,Y,N,N^FD12345^FS", zpl);
-            Assert.Contains("^FO0,0^BQN,2,5^FDLA,a b'c^FS", zpl);
+            Assert.Contains("^CI28^FO0,0^BQN,2,5^FDLA,a b'c 金^FS", zpl);
+            // The page paths send the field data as UTF-8 too.
+            Assert.Contains("^FDLA,a b'c 金^FS", Encoding.UTF8.GetString(LabelRenderer.BuildZpl(Json(t), Json(data), 1)));
+            LabelRenderer.GfaStyle = 2;
+            Assert.Contains("^FDLA,a b'c 金^FS", Encoding.UTF8.GetString(LabelRenderer.BuildZpl(Json(t), Json(data), 1)));
             Assert.Equal(3, zpl.Split(new string[] { "^FS" }, StringSplitOptions.None).Length - 1);
         }
 
