@@ -203,7 +203,7 @@ namespace GoldLabelAgent
             hdr.Append("~SD").Append(Math.Max(0, Math.Min(30, dark))).Append("\r\n");
             hdr.Append("^PR").Append(Math.Max(1, Math.Min(6, speed))).Append("\r\n");
             hdr.Append(MediaMode == 0 ? "^MNN\r\n" : "^MNY\r\n");
-            AppendAscii(ms, hdr.ToString());
+            AppendUtf8(ms, hdr.ToString());
 
             foreach (var it in Array(render, "els"))
             {
@@ -216,7 +216,7 @@ namespace GoldLabelAgent
                 {
                     StringBuilder code = new StringBuilder();
                     AppendCode(code, e, data, ox, oy);
-                    AppendAscii(ms, code.ToString());
+                    AppendUtf8(ms, code.ToString());
                 }
                 else if (t == "lines" || t == "ogs" || t == "ognote") continue;
                 else if (t == "img") AppendElementBitmap(ms, e, data, offX, offY, W, H, true);
@@ -227,11 +227,11 @@ namespace GoldLabelAgent
                     AppendElementBitmap(ms, e, data, offX, offY, W, H, false);
                 }
             }
-            AppendAscii(ms, "^PQ" + Math.Max(1, copies) + "\r\n^XZ\r\n");
+            AppendUtf8(ms, "^PQ" + Math.Max(1, copies) + "\r\n^XZ\r\n");
             return ms.ToArray();
         }
 
-        static void AppendAscii(MemoryStream ms, string s)
+        static void AppendUtf8(MemoryStream ms, string s)
         {
             if (string.IsNullOrEmpty(s)) return;
             byte[] b = Encoding.UTF8.GetBytes(s);
@@ -253,7 +253,7 @@ namespace GoldLabelAgent
             {
                 // A line is a filled box: using the shorter side as border thickness fills it
                 // solid. For example, 10 × 0.4 mm gives 118 × 5 dots with thickness 5.
-                AppendAscii(ms, "^FO" + px + "," + py + "^GB" + bw + "," + bh + "," + Math.Max(1, Math.Min(bw, bh)) + ",B^FS\r\n");
+                AppendUtf8(ms, "^FO" + px + "," + py + "^GB" + bw + "," + bh + "," + Math.Max(1, Math.Min(bw, bh)) + ",B^FS\r\n");
             }
             else
             {
@@ -263,7 +263,7 @@ namespace GoldLabelAgent
                 // can differ by a dot.
                 int thick = Math.Max(1, (int)Math.Round(Mm2Dot(0.3)));
                 if (thick * 2 >= Math.Min(bw, bh)) thick = Math.Max(1, Math.Min(bw, bh) / 4);
-                AppendAscii(ms, "^FO" + px + "," + py + "^GB" + bw + "," + bh + "," + thick + ",B^FS\r\n");
+                AppendUtf8(ms, "^FO" + px + "," + py + "^GB" + bw + "," + bh + "," + thick + ",B^FS\r\n");
             }
         }
 
@@ -317,9 +317,9 @@ namespace GoldLabelAgent
                 byte[] packed = PackToBytes(bmp, rowBytes);
                 // ^GFB takes raw bytes, so the output is built in a byte stream and not a string.
                 // Both counts equal the packed length.
-                AppendAscii(ms, "^FO" + x0 + "," + y0 + "^GFB," + packed.Length + "," + packed.Length + "," + rowBytes + ",");
+                AppendUtf8(ms, "^FO" + x0 + "," + y0 + "^GFB," + packed.Length + "," + packed.Length + "," + rowBytes + ",");
                 ms.Write(packed, 0, packed.Length);
-                AppendAscii(ms, "^FS\r\n");
+                AppendUtf8(ms, "^FS\r\n");
             }
         }
 
