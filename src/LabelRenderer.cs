@@ -125,9 +125,9 @@ namespace GoldLabelAgent
             // The bitmap is W dots wide, so each row packs into (W + 7) / 8 bytes. For 75 mm at
             // 300 dpi, W = 886 and 111 bytes per row, leaving two zero (white) pad bits at the end
             // of each row.
-            byte[] data2 = PackToBytes(bmp, (W + 7) / 8);
-            bmp.Dispose();
             int rowBytes = (W + 7) / 8;
+            byte[] packed = PackToBytes(bmp, rowBytes);
+            bmp.Dispose();
 
             StringBuilder hdr = new StringBuilder();
             if (MediaMode == 2) hdr.Append("~JG\r\n");
@@ -147,7 +147,7 @@ namespace GoldLabelAgent
             if (GfaStyle == 2)
             {
                 // This path builds the same MediaMode header itself, then sends the page as one ^GFB.
-                return BuildZplBinary(W, H, ph, gap, data2, rowBytes, extra.ToString(), copies, dark, speed);
+                return BuildZplBinary(W, H, ph, gap, packed, rowBytes, extra.ToString(), copies, dark, speed);
             }
 
             // TileRows 0 or less sends the whole page as one ^GFA. For H = 331 and 48-row tiles
@@ -164,7 +164,7 @@ namespace GoldLabelAgent
                 int start = y * rowBytes;
                 int end = start + tileBytes;
                 for (int i = start; i < end; i++)
-                    hdr.Append(HexChar(data2[i] >> 4)).Append(HexChar(data2[i] & 15));
+                    hdr.Append(HexChar(packed[i] >> 4)).Append(HexChar(packed[i] & 15));
                 hdr.Append("\r\n");
             }
             // The native code commands come after all graphic tiles, so they print on top of the
