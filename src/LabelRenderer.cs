@@ -340,8 +340,8 @@ namespace GoldLabelAgent
 
         static void DrawText(Graphics g, Dictionary<string, object> e, Dictionary<string, object> data)
         {
-            string text = TextValue(e, data);
-            if (text.Length == 0) return;
+            string s = TextValue(e, data);
+            if (s.Length == 0) return;
             float x = Mm2Dot(Num(e, "x", 0));
             float y = Mm2Dot(Num(e, "y", 0));
             float w = Mm2Dot(Num(e, "w", 10));
@@ -365,7 +365,6 @@ namespace GoldLabelAgent
                 g.RotateTransform((float)rot);
                 g.TranslateTransform(-cx, -cy);
             }
-            string s = text;
             Font font = NewFont(px, bold);
             try
             {
