@@ -496,6 +496,7 @@ namespace GoldLabelAgent
         /// <summary>每一列的平均亮度（0..255）。</summary>
         internal static int[] LumaColumns(Image img)
         {
+            // Returns null for an empty image or any failure.
             try
             {
                 int w = img.Width;
@@ -517,7 +518,7 @@ namespace GoldLabelAgent
                             {
                                 int p = row + x * 4;
                                 // Pixels are BGRA; the three colour bytes are averaged and alpha
-                                // is ignored. Returns null for an empty image or any failure.
+                                // is ignored.
                                 sums[x] += (buf[p] + buf[p + 1] + buf[p + 2]) / 3;
                             }
                         }
